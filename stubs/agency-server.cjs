@@ -1,12 +1,12 @@
-// Stand-in for the agency server: plain HTTP on PORT, HTTPS with a self-signed certificate on HTTPS_PORT, both on 127.0.0.1.
-const http = require('http'), https = require('https'), fs = require('fs'), os = require('os'), path = require('path'), { execFileSync } = require('child_process');
+// Stand-in for the agency server: HTTP on PORT, HTTPS (self-signed) on HTTPS_PORT, on 127.0.0.1.
+const http = require('http'), https = require('https'), fs = require('fs'), os = require('os'), { execFileSync } = require('child_process');
 const version = process.env.VERSION || '0.8.23';
 const cases = [{ client: '王芳', staff: '李娜' }, { client: '陈伟', staff: '李娜' }, { client: '周敏', staff: '张强' }];
 const teamReport = () => Object.entries(cases.reduce((n, c) => (n[c.staff] = (n[c.staff] || 0) + 1, n), {})).map(([staff, count]) => ({ staff, count }));
-const page = `<!doctype html><meta charset="utf-8"><title>机构</title><style>td{border:1px solid #999;padding:2px 8px}img{max-width:480px}</style>
+const page = `<!doctype html><meta charset="utf-8"><title>机构</title><style>img{max-width:480px}</style>
 <form id="login" onsubmit="login(); return false">用户 <input id="user"> 密码 <input id="password" type="password"> <label><input id="remember" type="checkbox">记住登录</label>
 <button>登录</button> <button type="button" onclick="post('credentials:forget')">忘记</button> <span id="vault"></span></form>
-<h3>案件分配</h3><table id="allocation"></table><h3>团队报表</h3><table id="team"></table>
+<h3>案件分配</h3><table id="allocation" border=1></table><h3>团队报表</h3><table id="team" border=1></table>
 <p><button onclick="post('pasteWeChat')">粘贴微信文字</button> <button onclick="post('pasteWeChatPhoto')">粘贴微信照片</button> <button onclick="post('captureWeChat')">截屏识别</button>
 <p><button onclick="share('wechat')">微信转发</button> <button onclick="share('qq')">QQ转发</button> <button onclick="share('email')">邮件转发</button>
 <a href="api/team-report.csv">下载报表</a> <button onclick="post('installClientUpdate:')">更新客户端</button> <a href="https://example.org/">外部链接</a>
@@ -41,7 +41,7 @@ function serve(req, res) {
 const listening = port => () => console.log('listening on', port);
 if (process.env.PORT) http.createServer(serve).listen(+process.env.PORT, '127.0.0.1', listening(process.env.PORT));
 if (process.env.HTTPS_PORT) {
-  const dir = fs.mkdtempSync(path.join(os.tmpdir(), 'agency-')), key = path.join(dir, 'key.pem'), cert = path.join(dir, 'cert.pem');
+  const dir = fs.mkdtempSync(os.tmpdir() + '/agency-'), key = dir + '/key.pem', cert = dir + '/cert.pem';
   execFileSync('openssl', ['req', '-x509', '-newkey', 'rsa:2048', '-nodes', '-days', '1', '-subj', '/CN=127.0.0.1', '-keyout', key, '-out', cert], { stdio: 'ignore' });
   https.createServer({ key: fs.readFileSync(key), cert: fs.readFileSync(cert) }, serve).listen(+process.env.HTTPS_PORT, '127.0.0.1', listening(process.env.HTTPS_PORT));
 }
