@@ -201,7 +201,9 @@ internal class AgencyWindow : Form {
         }
         if (received == "pasteWeChatPhoto") {
           if (!Clipboard.ContainsImage()) throw new Exception("请先在微信中复制照片。");
-          using(Image image=Clipboard.GetImage())using(MemoryStream ms=new MemoryStream()){image.Save(ms,System.Drawing.Imaging.ImageFormat.Png);await web.ExecuteScriptAsync("window.handleWeChatPhoto("+json.Serialize(Convert.ToBase64String(ms.ToArray()))+")");}return;}
+          using (Image image = Clipboard.GetImage()) using (MemoryStream ms = new MemoryStream()) { image.Save(ms, System.Drawing.Imaging.ImageFormat.Png); await web.ExecuteScriptAsync("window.handleWeChatPhoto(" + json.Serialize(Convert.ToBase64String(ms.ToArray())) + ")"); }
+          return;
+        }
         // The window is hidden and given 300 ms to disappear so the screen capture does not
         // include this client itself; the text from Recognize is spliced in unquoted, so it must
         // already be a JavaScript literal.
