@@ -92,11 +92,11 @@ internal class AgencyWindow : Form {
       // probe runs off any real agency server.
       if (!Uri.TryCreate(probeUrl, UriKind.Absolute, out probeUri) || !probeUri.IsLoopback || probeUri.Scheme != "http") throw new Exception("启动诊断仅允许本机隔离测试服务");
       address = probeUrl.TrimEnd('/') + "/";
-      if (!await DemoReady()) throw new Exception("隔离测试服务未就绪");
+      if (!await ServerReady()) throw new Exception("隔离测试服务未就绪");
     }
     else if (demo) {
       address = "http://127.0.0.1:17940/";
-      bool ready = await DemoReady();
+      bool ready = await ServerReady();
       if (!ready) {
         var psi = new ProcessStartInfo(Path.Combine(root, "runtime.exe"), "\"" + Path.Combine(root, "demo.cjs") + "\"");
         psi.UseShellExecute = false; psi.CreateNoWindow = true; psi.WorkingDirectory = root;
@@ -109,7 +109,7 @@ internal class AgencyWindow : Form {
         demoService = Process.Start(psi);
         // Polls up to 60 times, 200 ms apart, so the local service gets roughly 12 seconds to
         // answer before startup fails.
-        for (int i = 0; i < 60 && !ready; i++) { ready = await DemoReady(); if (!ready) await Task.Delay(200); }
+        for (int i = 0; i < 60 && !ready; i++) { ready = await ServerReady(); if (!ready) await Task.Delay(200); }
       }
       if (!ready) throw new Exception("测试服务器没有响应，请检查17940端口是否被其他程序占用。");
     }
@@ -223,7 +223,7 @@ internal class AgencyWindow : Form {
     }
     web.Source = new Uri(address + "?surface=client");
   }
-  private async Task<bool> DemoReady() {
+  private async Task<bool> ServerReady() {
     string status;
     try {
       using (WebClient client = new WebClient { Proxy = null, Encoding = Encoding.UTF8 }) {
