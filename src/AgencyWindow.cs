@@ -219,7 +219,7 @@ internal class AgencyWindow : Form {
       };
       // Reports failure if the page has not finished within 20 seconds; the callback runs off the
       // UI thread, so it is marshalled back with BeginInvoke.
-      Task.Delay(20000).ContinueWith((Task _) => { if (!probeDone && !IsDisposed) BeginInvoke(new Action(() => CompleteProbe(false, "启动诊断超时"))); });
+      Task.Delay(20000).ContinueWith(_ => { if (!probeDone && !IsDisposed) BeginInvoke(new Action(() => CompleteProbe(false, "启动诊断超时"))); });
     }
     web.Source = new Uri(address + "?surface=client");
   }
